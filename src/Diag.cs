@@ -37,7 +37,7 @@ internal static class Diag
                 {
                     var all = File.ReadAllLines(p);
                     // Keeps the later half of the lines; for 1000 lines, lines 500 to 999 stay.
-                    File.WriteAllLines(p, all[(all.Length / 2)..]);
+                    File.WriteAllLines(p, all.Skip(all.Length / 2));
                 }
                 // UTF-8 without a byte order mark, so appended chunks never carry a stray marker
                 // mid-file.

@@ -8,7 +8,7 @@ namespace Sellalor;
 sealed class LoginForm : Form
 {
     /// <summary>Сервер здесь выбирают из списка — администратор меняет только адреса.</summary>
-    public static readonly string[] AllowedServers =
+    public static string[] AllowedServers => AppConfig.Servers ?? new[]
     {
         "https://portal.example",
         "https://portal-mirror.example",
@@ -19,7 +19,7 @@ sealed class LoginForm : Form
     readonly TextBox _login = Theme.Input();
     readonly TextBox _pass = Theme.Input(true);
     readonly CheckBox _remember = Theme.Check("Запомнить меня");
-    readonly Label _dot = Theme.Text("● проверка сервера…", mut: true);
+    readonly Label _dot = Theme.Text("● проверка сервера…", muted: true);
     readonly Label _msg = Theme.Text("");
     readonly Label _note = Theme.Text("");
     readonly Button _btn = Theme.Primary("Войти");
@@ -34,7 +34,7 @@ sealed class LoginForm : Form
         Theme.Apply(this);
 
         var h1 = Theme.Text("ZALRAREL PRO100 Viewer"); h1.Font = Theme.H1();
-        var sub = Theme.Text("Личный кабинет", mut: true); sub.Font = Theme.UI(14);
+        var sub = Theme.Text("Личный кабинет", muted: true); sub.Font = Theme.UI(14);
 
         _msg.ForeColor = Theme.Err;
         _msg.MaximumSize = new Size(540, 0);

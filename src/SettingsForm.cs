@@ -17,7 +17,7 @@ sealed class SettingsForm : Form
         _auto = Theme.Check("Автоматический режим: следить за папкой и запускаться вместе с Windows");
         _dark = new RadioButton { Text = "Тёмная", AutoSize = true };
         _light = new RadioButton { Text = "Светлая", AutoSize = true };
-        _account = Theme.Text("", mut: true);
+        _account = Theme.Text("", muted: true);
 
         Text = "Настройки — ZALRAREL PRO100 Viewer";
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -56,7 +56,6 @@ sealed class SettingsForm : Form
             using var dlg = new FolderBrowserDialog
             {
                 Description = "Папка, в которой создаются папки заказов",
-                UseDescriptionForTitle = true,
                 SelectedPath = Directory.Exists(_folder.Text) ? _folder.Text : "",
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) _folder.Text = dlg.SelectedPath;
@@ -64,7 +63,7 @@ sealed class SettingsForm : Form
 
         var dirHint = Theme.Text(
             "Внутри этой папки программа создаёт папку на каждый заказ.\n" +
-            "Выгружайте модель из PRO 100 в папку заказа.", mut: true);
+            "Выгружайте модель из PRO 100 в папку заказа.", muted: true);
         dirHint.Location = new Point(24, 160);
 
         // ---- авторежим
@@ -73,7 +72,7 @@ sealed class SettingsForm : Form
         var autoHint = Theme.Text(
             "Включён: программа держится в трее, следит за папкой и стартует с Windows —\n" +
             "закрытие окна сворачивает её в трей.\n" +
-            "Выключен: обычная программа, закрытие окна завершает её, автозапуск снимается.", mut: true);
+            "Выключен: обычная программа, закрытие окна завершает её, автозапуск снимается.", muted: true);
         autoHint.Location = new Point(44, 238);
 
         // ---- оформление

@@ -60,10 +60,7 @@ internal sealed class Watcher : IDisposable {
             IncludeSubdirectories = true,
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite
         };
-        // Adding to Filters watches both extensions. OnAny checks the extension again, because
-        // renames can report other names.
-        _fsw.Filters.Add("*" + PackExt);           // выгрузка плагина
-        _fsw.Filters.Add("*" + GeomExt);                  // отдельный геометрический файл
+        // No filter: the watcher reports every file, and OnAny keeps only the two extensions.
         _fsw.Created += OnChanged;
         _fsw.Changed += OnChanged;
         _fsw.Renamed += (_, e) => OnAny(e.FullPath);
