@@ -31,7 +31,9 @@ static class Program
 
         bool tray = args.Any(a => string.Equals(a, "-tray", StringComparison.OrdinalIgnoreCase));
         bool cabinet = args.Any(a => string.Equals(a, "-cabinet", StringComparison.OrdinalIgnoreCase));
-        Application.Run(new TrayApp(tray, cabinet));
+        // Cancelling the first sign-in exits inside the constructor, before there is a loop to end.
+        var app = new TrayApp(tray, cabinet);
+        if (!app.Exited) Application.Run(app);
     }
 
     /// <summary>Ошибка не валит программу и показывается понятно; подробности — в error.log.</summary>

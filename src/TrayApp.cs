@@ -20,6 +20,7 @@ internal sealed class TrayApp : ApplicationContext {
     private bool _discBalloon; // последний пузырь именно с новостью «Обсуждений»
     private CabinetForm? _cabinet; // единственное окно пульта: список моделей и вкладка «Настройки»
     private bool _updShown;        // свежая версия для этой программы уже спрошена в этом сеансе
+    public bool Exited { get; private set; } // ExitApp уже был — в том числе ещё в конструкторе
 
     public TrayApp(bool silent, bool openCabinet = false) {
         AppConfig.Load();
@@ -37,6 +38,8 @@ internal sealed class TrayApp : ApplicationContext {
         menu.Items.Add("Развернуть", null, (_, _) => OpenCabinet());
         menu.Items.Add("Настройки…", null, (_, _) => OpenSettings());
         menu.Items.Add("Кабинет в браузере", null, (_, _) => OpenCabinetInBrowser());
+        menu.Items.Add("Открыть папку выгрузок", null, (_, _) => OpenWatchFolder());
+        menu.Items.Add(_miAuto);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Выход", null, (_, _) => ExitApp());
 
@@ -188,6 +191,7 @@ internal sealed class TrayApp : ApplicationContext {
     }
 
     private void ExitApp() {
+        Exited = true;
         _discTimer.Stop();
         _watcher.Dispose();
         _icon.Visible = false;
@@ -205,6 +209,7 @@ internal sealed class TrayApp : ApplicationContext {
 
     private async Task ProcessAsync(Bundle b) {
         _busy = true;
+        bool delivered = false;
         try {
             if (!EnsureReady()) return;
             // Sealed bundles skip the missing-reports prompt. "Wait" rebuilds the bundle from the
@@ -235,6 +240,7 @@ internal sealed class TrayApp : ApplicationContext {
                 SetState("Отправка: " + b.OrderName);
                 var res = await Api.UploadAsync(zip, b.OrderName, s => SetState(s));
                 Diag.Log("tray: успех, ссылка " + res.Link);
+                delivered = true;
                 SetState("Готово: " + b.OrderName);
                 Balloon("Заказ " + b.OrderName + " загружен", "Ссылка скопирована в буфер обмена.");
                 List<string>? folders = null;
@@ -251,7 +257,7 @@ internal sealed class TrayApp : ApplicationContext {
             Diag.Log("tray: ошибка сервера — " + ex.Message + (ex.AuthFailed ? " (авторизация)" : ""));
             SetState("Ошибка: " + ex.Message);
             // On an auth failure the login dialog is shown, but this order is not retried. It
-            // stays on disk, or is deleted below if sealed.
+            // stays on disk.
             if (ex.AuthFailed) {
                 Dialogs.Info("Сервер не принял логин или пароль.", AppConfig.AppName, true);
                 OpenLogin();
@@ -263,9 +269,9 @@ internal sealed class TrayApp : ApplicationContext {
             SetState("Ошибка");
             Dialogs.Info("Непредвиденная ошибка:\n\n" + ex.Message, AppConfig.AppName, true);
         } finally {
-            // запечатанную выгрузку клиент не копит — убираем её
-            // со своего диска, свои файлы заказа он бережёт
-            CleanupUpload(b);
+            // доставленную запечатанную выгрузку клиент не копит — убираем её
+            // со своего диска, свои файлы заказа он бережёт; недоставленная остаётся
+            CleanupUpload(b, delivered);
             _busy = false;
             if (_cabinet is { IsDisposed: false } busyCab) busyCab.SetBusy(false, _lastState);
             // The next order is started without being awaited. _busy was just cleared, and
@@ -274,13 +280,14 @@ internal sealed class TrayApp : ApplicationContext {
         }
     }
 
-    /* Файлы запечатанной выгрузки после обработки клиенту больше не нужны:
-       удаляем их с диска и снимаем с них отметку у слежения. */
-    private void CleanupUpload(Bundle? b) {
+    /* Файлы запечатанной выгрузки после доставки клиенту больше не нужны:
+       удаляем их с диска. Отметку у слежения снимаем в любом случае — новая
+       выгрузка тех же файлов снова попадёт в сборку. */
+    private void CleanupUpload(Bundle? b, bool delivered) {
         if (b == null || !b.IsSealed) return;
         foreach (string pk in b.AllFiles()) {
             try {
-                if (File.Exists(pk)) File.Delete(pk);
+                if (delivered && File.Exists(pk)) File.Delete(pk);
                 // The done mark is cleared even when the delete fails, so a file left on disk can
                 // be picked up again by a later event.
                 _watcher.Forget(pk);
