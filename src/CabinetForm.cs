@@ -39,22 +39,26 @@ sealed class CabinetForm : Form
         _list.Columns.Add("Модель", 260);
         _list.Columns.Add("Папка", 160);
         _list.Columns.Add("Комментарии", 420);
-        _list.SetBounds(16, 16, 852, 440);
-        _list.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         _list.DoubleClick += (_, _) => OpenSelected();
 
         var open = Theme.Ghost("Открыть в браузере");
-        open.SetBounds(16, 470, 190, 36);
         open.Click += (_, _) => OpenSelected();
         var order = Theme.Ghost("Новый заказ…");
-        order.SetBounds(218, 470, 150, 36);
         order.Click += (_, _) => Dialogs.AskOrder(AppConfig.WatchFolder, "");
-        _send.SetBounds(668, 469, 200, 38);
         _send.Click += (_, _) => SendManual?.Invoke();
-        _state.Location = new Point(16, 520);
-        foreach (Control c in new Control[] { open, order, _state }) c.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-        _send.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
         models.Controls.AddRange(new Control[] { _list, open, order, _send, _state });
+
+        // The list takes the page; the buttons and the state line keep to its bottom edge.
+        void Place(object? s, EventArgs e)
+        {
+            int w = models.ClientSize.Width, h = models.ClientSize.Height;
+            _list.SetBounds(16, 16, w - 32, h - 112);
+            open.SetBounds(16, h - 86, 190, 36);
+            order.SetBounds(218, h - 86, 150, 36);
+            _send.SetBounds(w - 216, h - 87, 200, 38);
+            _state.Location = new Point(16, h - 36);
+        }
+        models.Resize += Place;
 
         // ---- настройки
         var hAcc = Theme.Text("Учётная запись", bold: true);
@@ -76,7 +80,7 @@ sealed class CabinetForm : Form
         settings.Controls.AddRange(new Control[] { hAcc, _account, opts, pass });
 
         ShowAccount();
-        Shown += (_, _) => InvokeAsyncRefresh();
+        Shown += (_, _) => { Place(null, EventArgs.Empty); InvokeAsyncRefresh(); };
     }
 
     void ShowAccount() => _account.Text = $"{AppConfig.Login} · {AppConfig.ServerUrl}";

@@ -21,6 +21,7 @@ internal sealed class TrayApp : ApplicationContext {
     private CabinetForm? _cabinet; // единственное окно пульта: список моделей и вкладка «Настройки»
     private bool _updShown;        // свежая версия для этой программы уже спрошена в этом сеансе
     public bool Exited { get; private set; } // ExitApp уже был — в том числе ещё в конструкторе
+    private bool _started;         // окна первого запуска позади, кабинет уже мог открыться
 
     public TrayApp(bool silent, bool openCabinet = false) {
         AppConfig.Load();
@@ -86,6 +87,7 @@ internal sealed class TrayApp : ApplicationContext {
         // The tray icon stays hidden only in manual mode when started interactively. There the
         // cabinet window is the whole program and closing it exits.
         _icon.Visible = AppConfig.AutoMode || openCabinet || silent;
+        _started = true;
     }
 
     private void OpenWatchFolder() {
@@ -172,7 +174,8 @@ internal sealed class TrayApp : ApplicationContext {
         _icon.Visible = AppConfig.AutoMode || (_cabinet is { IsDisposed: false });
         // В ручном режиме окно моделей — всё приложение; если его закрыли,
         // оставлять процесс в трее незачем, слежения нет и пользоваться нечем.
-        if (!AppConfig.AutoMode && (_cabinet == null || _cabinet.IsDisposed)) ExitApp();
+        // При первом запуске окно ещё впереди — его откроет конструктор.
+        if (_started && !AppConfig.AutoMode && (_cabinet == null || _cabinet.IsDisposed)) ExitApp();
     }
 
     private void ToggleAuto(bool on) {

@@ -17,6 +17,31 @@ public class TrayTests : TestBase
     }
 
     [Fact]
+    public void First_start_without_a_folder_goes_from_settings_to_the_cabinet()
+    {
+        AppConfig.Login = "demo";
+        AppConfig.Password = "demo123";
+        AppConfig.Remember = true;
+        AppConfig.Save();
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<SettingsForm>().FirstOrDefault() is not { Visible: true } settings) return;
+            All(settings).OfType<TextBox>().First().Text = Path.Combine(Temp, "Заказы");
+            FindButton(settings, "Сохранить").PerformClick();
+        };
+        timer.Start();
+        var app = new TrayApp(silent: false);
+        try
+        {
+            Assert.False(app.Exited);
+            Assert.Single(Application.OpenForms.OfType<CabinetForm>());
+            Assert.True(Directory.Exists(Path.Combine(Temp, "Заказы")));
+        }
+        finally { Exit(app); }
+    }
+
+    [Fact]
     public void Sealed_export_stays_after_a_failed_upload_and_goes_after_a_delivered_one()
     {
         string watch = Path.Combine(Temp, "Заказы"), order = Path.Combine(watch, "Заказ 7");
