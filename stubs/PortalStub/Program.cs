@@ -157,11 +157,7 @@ public sealed class Server
                 {
                     var m = acc.Models.FirstOrDefault(x => x.Order == (string?)j["order"]);
                     if (m == null) { Json(ctx, 404, new { error = "Модель не найдена." }); return; }
-                    if (path == "/api/folder")
-                    {
-                        m.Folder = (string?)j["folder"] ?? "";
-                        if (m.Folder.Length > 0 && !acc.Folders.Contains(m.Folder)) acc.Folders.Add(m.Folder);
-                    }
+                    if (path == "/api/folder") m.Folder = (string?)j["folder"] ?? "";
                     else if (path == "/api/discuss")
                     {
                         m.Discuss = (bool?)j["enabled"] ?? false;
