@@ -360,6 +360,7 @@ internal static class Dialogs
         discNote.SetBounds(420, 164, 120, 22);
         // Сброс SelectedIndex из кода тоже вызывает событие — флаг busy не даёт войти повторно.
         bool discBusy = false;
+        int discMode = 0; // последний выбранный режим — к нему возвращает отмена пароля
         cbDisc.SelectedIndexChanged += async (_, _) =>
         {
             if (discBusy) return;
@@ -368,9 +369,11 @@ internal static class Dialogs
             if (mode == 2)
             {
                 pass = AskText("Пароль для входа в обсуждение «" + order + "»:", "", password: true, owner: f);
-                // An empty or cancelled password reverts to "Выкл" without calling the server.
-                if (string.IsNullOrWhiteSpace(pass)) { discBusy = true; cbDisc.SelectedIndex = 0; discBusy = false; discNote.Text = ""; return; }
+                // An empty or cancelled password reverts to the previous mode without calling the
+                // server.
+                if (string.IsNullOrWhiteSpace(pass)) { discBusy = true; cbDisc.SelectedIndex = discMode; discBusy = false; discNote.Text = ""; return; }
             }
+            discMode = mode;
             discNote.Text = "…";
             // Mode 1 sends an empty password and mode 2 the entered one; mode 0 switches
             // discussion off.

@@ -152,6 +152,8 @@ sealed class LoginForm : Form
         if (e.KeyCode != Keys.Enter) return;
         // Stops the Enter key from reaching the control, which would make the system beep.
         e.SuppressKeyPress = true;
+        // While a sign-in runs the button is disabled, and Enter is ignored as well.
+        if (!_btn.Enabled) return;
         await DoLoginAsync();
     }
 

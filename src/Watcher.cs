@@ -149,8 +149,9 @@ internal sealed class Watcher : IDisposable {
         string objPath = isPack ? path : other;
         string packPath = isPack ? other : path;
         // Both files are marked done before building, so a failed CollectPair leaves the pair
-        // marked and it is not retried automatically.
-        lock (_lock) { _done.Add(objPath); _done.Add(packPath); _waiting.Remove(objPath); _waiting.Remove(packPath); }
+        // marked and it is not retried automatically. A partner still settling leaves the pending
+        // list too, so it does not mature later on its own.
+        lock (_lock) { _done.Add(objPath); _done.Add(packPath); _waiting.Remove(objPath); _waiting.Remove(packPath); _pending.Remove(objPath); _pending.Remove(packPath); }
         Bundle b;
         try {
             b = Bundle.CollectPair(objPath, packPath);

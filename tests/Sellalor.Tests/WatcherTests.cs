@@ -26,4 +26,23 @@ public class WatcherTests : TestBase
         Assert.Equal((Path.Combine(dir, "Заказ 5.nwap"), Path.Combine(dir, "Заказ 5.obj"), "Заказ 5", true),
             (b.PackPath, b.ObjPath, b.OrderName, b.IsSealed));
     }
+
+    [Fact]
+    public void Pair_written_close_together_is_ready_once_and_the_partner_does_not_wait_again()
+    {
+        using var w = new Watcher();
+        var ready = new List<Bundle>();
+        var log = new List<string>();
+        w.Ready += ready.Add;
+        w.Log += log.Add;
+        w.Start(Temp);
+        File.WriteAllText(Path.Combine(Temp, "Заказ 6.obj"), "v 0 0 0\n");
+        PumpFor(1500);
+        File.WriteAllBytes(Path.Combine(Temp, "Заказ 6.nwap"), new byte[100]);
+
+        Pump(() => ready.Count > 0);
+        PumpFor(4000);
+        Assert.Single(ready);
+        Assert.DoesNotContain(log, l => l.StartsWith("Файл плагина получен") || l.StartsWith("Геометрия получена"));
+    }
 }
