@@ -146,15 +146,15 @@ internal sealed class Watcher : IDisposable {
             Diag.Log("watcher: жду пару для " + path);
             return;
         }
-        string objPath = isPack ? path : other;
-        string packPath = isPack ? other : path;
+        string objPath = isPack ? other : path;
+        string packPath = isPack ? path : other;
         // Both files are marked done before building, so a failed CollectPair leaves the pair
         // marked and it is not retried automatically. A partner still settling leaves the pending
         // list too, so it does not mature later on its own.
         lock (_lock) { _done.Add(objPath); _done.Add(packPath); _waiting.Remove(objPath); _waiting.Remove(packPath); _pending.Remove(objPath); _pending.Remove(packPath); }
         Bundle b;
         try {
-            b = Bundle.CollectPair(objPath, packPath);
+            b = Bundle.CollectPair(packPath, objPath);
         } catch (Exception e) {
             Diag.Log("watcher: не собрался комплект " + path + " — " + e.Message);
             Log?.Invoke("Не удалось собрать комплект: " + e.Message);
