@@ -114,8 +114,8 @@ internal static class Theme
         pass.Controls.Add(eye);
         // Keeps the eye 2px from the box's inner right edge and centered vertically; Math.Max
         // keeps it at 0 or more when the box is narrower or shorter than 26x20.
-        void sx() { eye.Location = new Point(Math.Max(0, pass.ClientSize.Width - eye.Width - 2), Math.Max(0, (pass.ClientSize.Height - eye.Height) / 2)); }
-        pass.Resize += (_, _) => sx(); sx();
+        void PlaceEye() { eye.Location = new Point(Math.Max(0, pass.ClientSize.Width - eye.Width - 2), Math.Max(0, (pass.ClientSize.Height - eye.Height) / 2)); }
+        pass.Resize += (_, _) => PlaceEye(); PlaceEye();
         return eye;
     }
 
@@ -135,7 +135,7 @@ internal static class Theme
     }
     public static TextBox Input(bool password = false)
     {
-        var t = new TextBox { BackColor = Theme.Inp, ForeColor = Txt, BorderStyle = BorderStyle.FixedSingle, Font = UI(13) };
+        var t = new TextBox { BackColor = Inp, ForeColor = Txt, BorderStyle = BorderStyle.FixedSingle, Font = UI(13) };
         t.UseSystemPasswordChar = password;
         return t;
     }
