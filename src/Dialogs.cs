@@ -456,9 +456,7 @@ internal static class Dialogs
             var view = Theme.Primary("Посмотреть");
             view.SetBounds(424, y, 116, 32);
             view.Font = Theme.UI(12f, FontStyle.Bold);
-            // Local copy so each button's handler keeps its own project.
-            var pp = p;
-            view.Click += (_, _) => { onView?.Invoke(pp); f.Close(); };
+            view.Click += (_, _) => { onView?.Invoke(p); f.Close(); };
             f.Controls.AddRange(new Control[] { row, view });
             y += 40;
         }
