@@ -239,7 +239,7 @@ internal sealed class TrayApp : ApplicationContext {
                 // Packing runs off the UI thread. The zip is a temporary file deleted in the inner
                 // finally whether or not the upload succeeds.
                 zip = await Task.Run(() => b.MakeZip());
-                Diag.Log($"tray: архив {new System.IO.FileInfo(zip).Length / 1024} КБ, отправка на {AppConfig.ServerUrl}");
+                Diag.Log($"tray: архив {new FileInfo(zip).Length / 1024} КБ, отправка на {AppConfig.ServerUrl}");
                 SetState("Отправка: " + b.OrderName);
                 var res = await Api.UploadAsync(zip, b.OrderName, s => SetState(s));
                 Diag.Log("tray: успех, ссылка " + res.Link);
@@ -288,13 +288,13 @@ internal sealed class TrayApp : ApplicationContext {
        выгрузка тех же файлов снова попадёт в сборку. */
     private void CleanupUpload(Bundle? b, bool delivered) {
         if (b == null || !b.IsSealed) return;
-        foreach (string pk in b.AllFiles()) {
+        foreach (string file in b.AllFiles()) {
             try {
-                if (delivered && File.Exists(pk)) File.Delete(pk);
+                if (delivered && File.Exists(file)) File.Delete(file);
                 // The done mark is cleared even when the delete fails, so a file left on disk can
                 // be picked up again by a later event.
-                _watcher.Forget(pk);
-            } catch (Exception e) { Diag.Log("tray: не удалось удалить " + pk + " — " + e.Message); }
+                _watcher.Forget(file);
+            } catch (Exception e) { Diag.Log("tray: не удалось удалить " + file + " — " + e.Message); }
         }
     }
 
